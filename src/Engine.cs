@@ -58,7 +58,7 @@ namespace LostHopelessTD.Setup {
             // there would touch shared locations.
             foreach (string blocked in new[]{Environment.GetFolderPath(Environment.SpecialFolder.Windows),Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),DataDirectory}) {
-                if (full.Equals(Canonical(blocked), StringComparison.OrdinalIgnoreCase)) throw new IOException("This folder cannot be used as the installation directory.");
+                if (blocked.Length > 0 && full.Equals(Canonical(blocked), StringComparison.OrdinalIgnoreCase)) throw new IOException("This folder cannot be used as the installation directory.");
             }
             CheckParents(full);
         }
@@ -75,7 +75,7 @@ namespace LostHopelessTD.Setup {
             string[] parts = normalized.Split('\\');
             if (parts.Any(part => part == ".." || part == "." || part.Length == 0)) throw new IOException("Invalid package path.");
             string candidate = Path.GetFullPath(Path.Combine(root, normalized));
-            if (!candidate.StartsWith(Canonical(root) + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("The package path is outside the installation folder.");
+            if (!candidate.StartsWith(Canonical(root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("The package path is outside the installation folder.");
             // Refuses a target if any existing ancestor is a reparse point, so writes and deletes
             // cannot be redirected through a link.
             CheckParents(Path.GetDirectoryName(candidate));
@@ -271,7 +271,7 @@ namespace LostHopelessTD.Setup {
                 string parent = Path.GetDirectoryName(file);
                 // Collect every ancestor folder strictly below root. Root itself is left out here
                 // and handled on its own at the end.
-                while (parent.StartsWith(Canonical(root)+"\\", StringComparison.OrdinalIgnoreCase)) {
+                while (parent.StartsWith(Canonical(root)+Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
                     directories.Add(parent); parent = Path.GetDirectoryName(parent);
                 }
             }
