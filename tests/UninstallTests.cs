@@ -32,7 +32,7 @@ namespace LostHopelessTD.Setup.Tests {
                 if (relative == "uninstall.exe") File.Copy(Built, file); else File.WriteAllText(file, relative);
             }
             Directory.CreateDirectory(Path.Combine(root, "saves"));
-            File.WriteAllText(Path.Combine(root, @"saves", "slot1.sav"), "level 3");
+            File.WriteAllText(Path.Combine(root, "saves", "slot1.sav"), "level 3");
             using (FileStream stream = File.Create(Path.Combine(root, Engine.ReceiptName))) new XmlSerializer(typeof(Receipt)).Serialize(stream, receipt);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Engine.RegistryPath)) key.SetValue("InstallLocation", root);
             return root;
