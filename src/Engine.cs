@@ -126,7 +126,7 @@ namespace LostHopelessTD.Setup {
             string staging = root + ".staging-" + Guid.NewGuid().ToString("N");
             string backup = root + ".backup-" + Guid.NewGuid().ToString("N");
             Receipt receipt = new Receipt{ProductId=ProductId,Version="ALPHA",NumericVersion="0.1.0",DesktopShortcut=desktop};
-            bool publocationMoved = false;
+            bool stagingMoved = false;
             bool backupCreated = false;
             try {
                 using (Stream source = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Payload.zip")) {
@@ -179,21 +179,21 @@ namespace LostHopelessTD.Setup {
                         if (!File.Exists(Destination(staging,required))) throw new IOException("Incomplete package: "+required);
                     using (FileStream file = File.Create(Path.Combine(staging, ReceiptName))) new XmlSerializer(typeof(Receipt)).Serialize(file, receipt);
                     // The swap order is: old tree to backup, then staging to root.
-                    // publocationMoved and backupCreated record how far this got, so the catch
+                    // stagingMoved and backupCreated record how far this got, so the catch
                     // block undoes only those steps.
                     if (Directory.Exists(root)) {
                         MoveDirectory(root, backup);
                         backupCreated = true;
                     }
                     MoveDirectory(staging, root);
-                    publocationMoved = true;
+                    stagingMoved = true;
                     progress(94,"Creating Start menu shortcuts and Windows app entry ...");
                     Register(root, receipt);
                 }
             } catch {
                 // Once the new tree is in place, a failure removes only the files listed in the
                 // new receipt and its registration.
-                if (publocationMoved) {
+                if (stagingMoved) {
                     Unregister(root, receipt);
                     DeleteOwnedFiles(root, receipt);
                 }
