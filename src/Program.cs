@@ -12,9 +12,9 @@ internal static class Program
 [STAThread]
 static int Main(string[] args)
 {
-CultureInfo invariant=CultureInfo.GetCultureInfo("en-US");
-CultureInfo.DefaultThreadCurrentCulture=invariant;CultureInfo.DefaultThreadCurrentUICulture=invariant;
-Thread.CurrentThread.CurrentCulture=invariant;Thread.CurrentThread.CurrentUICulture=invariant;
+CultureInfo english=CultureInfo.GetCultureInfo("en-US");
+CultureInfo.DefaultThreadCurrentCulture=english;CultureInfo.DefaultThreadCurrentUICulture=english;
+Thread.CurrentThread.CurrentCulture=english;Thread.CurrentThread.CurrentUICulture=english;
 // With remove always true, this program never reaches the install path.
 bool silent=args.Contains("--silent");bool remove=true;
 string directory=Path.GetDirectoryName(Application.ExecutablePath);
