@@ -125,7 +125,7 @@ namespace LostHopelessTD.Setup {
             // rename. Random suffixes keep them from colliding with an earlier run.
             string staging = root + ".staging-" + Guid.NewGuid().ToString("N");
             string backup = root + ".backup-" + Guid.NewGuid().ToString("N");
-            Receipt receipt = new Receipt{ProductId=ProductId,Version="ALPHA",NumericVersion="0.1.0",DesktopShortcut=desktop};
+            Receipt receipt = new Receipt{ProductId=ProductId,Version=Build.Version,NumericVersion=Build.NumericVersion,DesktopShortcut=desktop};
             bool stagingMoved = false;
             bool backupCreated = false;
             try {

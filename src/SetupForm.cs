@@ -74,7 +74,7 @@ async void Start(object sender,EventArgs args)
 if(completed)
 {
 if(launch.Visible&&launch.Checked)
-Process.Start(new ProcessStartInfo(Path.Combine(directory.Text,"LostHopelessTD.exe")){WorkingDirectory=directory.Text,UseShellExecute=false});
+Process.Start(new ProcessStartInfo(Path.Combine(directory.Text,Engine.ExeName)){WorkingDirectory=directory.Text,UseShellExecute=false});
 Close();return;
 }
 // Values are read here on the UI thread because the background task must not touch the controls.
